@@ -1005,12 +1005,11 @@ namespace Obrotro.LTSRAssistant.Commands
             }
 
             // No need to perform task since there is no report to upload
-            if (!mScanOnly)
+            if (!mScanParameters.ScanOnly)
             {
-                // mReportXmlFile is the raw parameter value, not the normalized path stored in
-                // mScanParameters, so it resolves against the CLR current directory set in
-                // Initialize.
-                FileInfo reportXmlFile = new FileInfo(mReportXmlFile);
+                // The scan parameters hold the report name from the command line or the
+                // configuration file.
+                FileInfo reportXmlFile = new FileInfo(mScanParameters.ReportXmlFile);
                 if (reportXmlFile.Exists)
                 {
                     // Write the deserialized Compliance report out to the pipeline

@@ -1,0 +1,9 @@
+namespace Obrotro.LTSRAssistant.BusinessLogic.Data
+{
+    public class InstalledProduct
+    {
+        public string Name { get; set; }
+
+        public string Version { get; set; }
+    }
+}
