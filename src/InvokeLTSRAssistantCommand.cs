@@ -659,9 +659,9 @@ namespace Obrotro.LTSRAssistant.Commands
                     {
                         foreach (DictionaryEntry entry in (Hashtable)mXenServerMachines)
                         {
-                            // A value that is not a PSObject makes the "as" yield null and the
-                            // BaseObject access throw, which the generic catch reports.
-                            PSCredential xenServerCredential = (entry.Value as PSObject).BaseObject as PSCredential;
+                            // The credential is taken whether PowerShell wrapped it in a PSObject
+                            // or not; any other value is refused below.
+                            PSCredential xenServerCredential = PSObject.AsPSObject(entry.Value).BaseObject as PSCredential;
                             if (xenServerCredential == null)
                             {
                                 forceServiceShutdown = true;

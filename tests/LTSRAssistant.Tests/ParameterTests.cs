@@ -13,6 +13,7 @@ namespace Obrotro.LTSRAssistant.Tests
         [InlineData("-ReportOnly -ScanOnly -ScanXml s.xml -ReportXml r.xml -ReportHtml r.html", "InvalidParameterCombination")]
         [InlineData("-DeliveryController ddc1 -Machines 5 -ReportXml r.xml -ReportHtml r.html", "InvalidParameterDataType")]
         [InlineData("-ScanConfigurationFile cfg.xml", "MissingRequiredParameter")]
+        [InlineData("-DeliveryController ddc1 -XenServer @{xs1='notacredential'} -ReportXml r.xml -ReportHtml r.html", "InvalidParameterDataType")]
         public void MistakesEndTheRunWithTheirErrorIdentifier(string parameters, string errorIdentifier)
         {
             string directory = CmdletHost.NewDirectory();
