@@ -21,7 +21,7 @@ namespace Obrotro.LTSRAssistant.Tests
         {
             string directory = CmdletHost.NewDirectory();
             File.WriteAllText(Path.Combine(directory, "s.xml"), CmdletHost.ScanXml("7.15", CmdletHost.Machine("vda1", null, "Obrotro Virtual Delivery Agent=7.15.2000.5")));
-            string defaultLogFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LTSRAssistant", "LTSRAssistant.log");
+            string defaultLogFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "LTSRAssistant", "LTSRAssistant.log");
             long defaultLogLength = File.Exists(defaultLogFile) ? new FileInfo(defaultLogFile).Length : 0;
             StringWriter console = new StringWriter();
             StringWriter debug = new StringWriter();
