@@ -154,8 +154,9 @@ namespace Obrotro.LTSRAssistant.Commands
 
         public InvokeLTSRAssistantCommand()
         {
-            // The handler is attached on every construction of the cmdlet, so each invocation in a
-            // session adds another subscription to the same static method.
+            // The handler is detached before it is attached, so repeated invocations in a session
+            // keep a single subscription to the same static method.
+            AppDomain.CurrentDomain.AssemblyResolve -= new ResolveEventHandler(CurrentDomain_AssemblyResolve);
             AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(CurrentDomain_AssemblyResolve);
         }
 
@@ -399,7 +400,7 @@ namespace Obrotro.LTSRAssistant.Commands
         {
             // The CLR current directory is switched to PowerShell's current location so relative
             // file names in the parameters resolve against the location the user sees;
-            // EndProcessing restores it.
+            // EndProcessing, or a terminating error, restores it.
             mOriginalPowerShellFileSystemLocation = SessionState.Path.CurrentFileSystemLocation;
             // mOriginalCLRCurrentDirectory stays null when no filesystem location exists, which
             // also tells EndProcessing there is nothing to restore.
@@ -869,7 +870,8 @@ namespace Obrotro.LTSRAssistant.Commands
                 {
                     while (true)
                     {
-                        // Each pass adds Read-Host to the same PowerShell instance.
+                        // Each pass clears the previous Read-Host before adding it again.
+                        psInstance.Commands.Clear();
                         psInstance.AddCommand("Read-Host").AddParameter("Prompt", prompt);
                         var output = psInstance.Invoke<string>();
                         string result = null;
@@ -988,12 +990,13 @@ namespace Obrotro.LTSRAssistant.Commands
             WriteProgress(progressRecord);
 
             AsyncComplianceScanResult asyncScanResult = mAsyncResult as AsyncComplianceScanResult;
-            // On abnormal termination the service is shut down here because throwing skips the
-            // rest of BeginProcessing; the stored exception is rethrown when present so the caller
-            // sees the original cause.
+            // On abnormal termination the service is shut down and the CLR current directory is
+            // restored here because throwing skips the rest of BeginProcessing and EndProcessing;
+            // the stored exception is rethrown when present so the caller sees the original cause.
             if (asyncScanResult != null && asyncScanResult.AbnormalTermination)
             {
                 mService.Shutdown();
+                if (mOriginalCLRCurrentDirectory != null) Environment.CurrentDirectory = mOriginalCLRCurrentDirectory;
                 if (asyncScanResult.StoredException != null)
                 {
                     throw asyncScanResult.StoredException;
@@ -1068,6 +1071,9 @@ namespace Obrotro.LTSRAssistant.Commands
         private void ThrowTerminatingError(Exception e, ErrorIdentifier errorId, ErrorCategory category, object targetOfError)
         {
             ErrorRecord errorRecord = new ErrorRecord(e, errorId.ToString(), category, targetOfError);
+            // EndProcessing is skipped after a terminating error, so the CLR current directory is
+            // restored here.
+            if (mOriginalCLRCurrentDirectory != null) Environment.CurrentDirectory = mOriginalCLRCurrentDirectory;
             base.ThrowTerminatingError(errorRecord);
         }
     }
