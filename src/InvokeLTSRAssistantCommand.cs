@@ -168,12 +168,12 @@ namespace Obrotro.LTSRAssistant.Commands
         public static Assembly CurrentDomain_AssemblyResolve(object sender, ResolveEventArgs args)
         {
             string dllName = new AssemblyName(args.Name).Name + ".dll";
-            Assembly dyn_Assem = Assembly.GetExecutingAssembly();
-            var resourceName = dyn_Assem.GetManifestResourceNames().FirstOrDefault(rn => rn.EndsWith(dllName));
+            Assembly executingAssembly = Assembly.GetExecutingAssembly();
+            var resourceName = executingAssembly.GetManifestResourceNames().FirstOrDefault(rn => rn.EndsWith(dllName));
             // Returning null lets the runtime continue with other resolvers or report the load
             // failure.
             if (resourceName == null) return null; // Not found, maybe another handler will find it
-            using (var stream = dyn_Assem.GetManifestResourceStream(resourceName))
+            using (var stream = executingAssembly.GetManifestResourceStream(resourceName))
             {
                 var assemblyData = new byte[stream.Length];
                 // A single Read call is relied on to fill the whole buffer sized from
@@ -413,16 +413,16 @@ namespace Obrotro.LTSRAssistant.Commands
             try
             {
                 // Get the module information so that we can construct the path to the associated LTSRAssistant.exe.config file
-                FileInfo policyMachineModuleInfo = new FileInfo(typeof(InvokeLTSRAssistantCommand).Assembly.Location);
+                FileInfo moduleFileInfo = new FileInfo(typeof(InvokeLTSRAssistantCommand).Assembly.Location);
                 try
                 {
-                    string executingConfig = Path.Combine(policyMachineModuleInfo.DirectoryName, "LTSRAssistant.exe");
-                    if (File.Exists(executingConfig))
+                    string executablePath = Path.Combine(moduleFileInfo.DirectoryName, "LTSRAssistant.exe");
+                    if (File.Exists(executablePath))
                     {
                         // Points the AppDomain configuration at the executable's .config so
                         // settings shared with that executable apply when running inside
                         // PowerShell; this must happen before the service reads configuration.
-                        AppDomain.CurrentDomain.SetData("APP_CONFIG_FILE", executingConfig + ".config");
+                        AppDomain.CurrentDomain.SetData("APP_CONFIG_FILE", executablePath + ".config");
                     }
                 }
                 catch
@@ -478,15 +478,15 @@ namespace Obrotro.LTSRAssistant.Commands
 
             // Get the service singleton instance
             mService = LTSRAssistantService.Instance;
-            Assembly messagesAssembly = typeof(InvokeLTSRAssistantCommand).Assembly;
+            Assembly moduleAssembly = typeof(InvokeLTSRAssistantCommand).Assembly;
             mService.CertificatePinningEvent += ProcessCertificatePinningEvent;
             mService.Initialize(mLoggingConfiguration,
-               Common.StaticMethods.GetAssemblyName(messagesAssembly),
-               Common.StaticMethods.GetAssemblyVersion(messagesAssembly),
-               Common.StaticMethods.GetAssemblyFileVersion(messagesAssembly, ".DLL"),
+               Common.StaticMethods.GetAssemblyName(moduleAssembly),
+               Common.StaticMethods.GetAssemblyVersion(moduleAssembly),
+               Common.StaticMethods.GetAssemblyFileVersion(moduleAssembly, ".DLL"),
                Common.StaticMethods.Description,
-               Common.StaticMethods.GetProductTitle(messagesAssembly),
-               Common.StaticMethods.GetDeploymentDate(messagesAssembly),
+               Common.StaticMethods.GetProductTitle(moduleAssembly),
+               Common.StaticMethods.GetDeploymentDate(moduleAssembly),
                Common.StaticMethods.AppTempDirectory,
                Common.StaticMethods.AppDataDirectory,
                !mScanOnly);
@@ -861,8 +861,8 @@ namespace Obrotro.LTSRAssistant.Commands
         private static bool TryReadHostYesOrNo(string prompt, out bool response)
         {
             response = false;
-            Regex r = new Regex(@"^\s*(y|yes)\s*$", RegexOptions.IgnoreCase);
-            Regex n = new Regex(@"^\s*(n|no)\s*$", RegexOptions.IgnoreCase);
+            Regex yesRegex = new Regex(@"^\s*(y|yes)\s*$", RegexOptions.IgnoreCase);
+            Regex noRegex = new Regex(@"^\s*(n|no)\s*$", RegexOptions.IgnoreCase);
 
             try
             {
@@ -884,12 +884,12 @@ namespace Obrotro.LTSRAssistant.Commands
                         output = null;
                         if (!string.IsNullOrEmpty(result))
                         {
-                            if (r.IsMatch(result))
+                            if (yesRegex.IsMatch(result))
                             {
                                 response = true;
                                 return true;
                             }
-                            if (n.IsMatch(result))
+                            if (noRegex.IsMatch(result))
                             {
                                 break;
                             }
@@ -944,8 +944,8 @@ namespace Obrotro.LTSRAssistant.Commands
             base.BeginProcessing();
             Initialize();
             mAsyncResult = mService.BeginScan(mScanParameters, null, null);
-            int complianceScanActivityId = HundredPercent;
-            string complianceScanActivity = Message.CmdletComplianceScanActivityMessage;
+            int activityId = HundredPercent;
+            string activity = Message.CmdletComplianceScanActivityMessage;
             string complianceScanStatusDescription;
             ProgressRecord progressRecord;
             int? lastProgressValue = null;
@@ -973,7 +973,7 @@ namespace Obrotro.LTSRAssistant.Commands
                     if (!lastProgressValue.HasValue || lastProgressValue.Value < progressPercentage)
                     {
                         complianceScanStatusDescription = string.Format(Message.CmdletComplianceScanProgressMessage, progressPercentage, mService.ProgressMessage);
-                        progressRecord = new ProgressRecord(complianceScanActivityId, complianceScanActivity, complianceScanStatusDescription);
+                        progressRecord = new ProgressRecord(activityId, activity, complianceScanStatusDescription);
                         WriteProgress(progressRecord);
                         lastProgressValue = progressPercentage;
                     }
@@ -986,7 +986,7 @@ namespace Obrotro.LTSRAssistant.Commands
             // happens before the final 100 percent record and the abnormal-termination check.
             mService.EndScan(mAsyncResult);
             complianceScanStatusDescription = string.Format(Message.CmdletComplianceScanProgressMessage, HundredPercent, mService.ProgressMessage);
-            progressRecord = new ProgressRecord(complianceScanActivityId, complianceScanActivity, complianceScanStatusDescription);
+            progressRecord = new ProgressRecord(activityId, activity, complianceScanStatusDescription);
             WriteProgress(progressRecord);
 
             AsyncComplianceScanResult asyncScanResult = mAsyncResult as AsyncComplianceScanResult;
@@ -1027,8 +1027,8 @@ namespace Obrotro.LTSRAssistant.Commands
                     {
                         // A distinct activity id keeps the upload progress bar separate from the
                         // scan bar, which uses 100.
-                        complianceScanActivityId = 200;
-                        complianceScanActivity = Message.CmdletUploadActivityMessage;
+                        activityId = 200;
+                        activity = Message.CmdletUploadActivityMessage;
 
                         while (!asyncResult.IsCompleted)
                         {
@@ -1036,7 +1036,7 @@ namespace Obrotro.LTSRAssistant.Commands
                             // empty status description is rejected by PowerShell.
                             if (!string.IsNullOrEmpty(task.StatusMessage))
                             {
-                                progressRecord = new ProgressRecord(complianceScanActivityId, complianceScanActivity, task.StatusMessage);
+                                progressRecord = new ProgressRecord(activityId, activity, task.StatusMessage);
                                 WriteProgress(progressRecord);
                             }
 
