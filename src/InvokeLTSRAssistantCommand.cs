@@ -944,7 +944,7 @@ namespace Obrotro.LTSRAssistant.Commands
             base.BeginProcessing();
             Initialize();
             mAsyncResult = mService.BeginScan(mScanParameters, null, null);
-            int activityId = HundredPercent;
+            int activityId = (int)ActivityIdentifier.ComplianceScan;
             string activity = Message.CmdletComplianceScanActivityMessage;
             string complianceScanStatusDescription;
             ProgressRecord progressRecord;
@@ -1026,8 +1026,8 @@ namespace Obrotro.LTSRAssistant.Commands
                     if (asyncResult != null)
                     {
                         // A distinct activity id keeps the upload progress bar separate from the
-                        // scan bar, which uses 100.
-                        activityId = 200;
+                        // scan bar.
+                        activityId = (int)ActivityIdentifier.CISUpload;
                         activity = Message.CmdletUploadActivityMessage;
 
                         while (!asyncResult.IsCompleted)
