@@ -648,8 +648,7 @@ namespace Obrotro.LTSRAssistant.Commands
                     else
                     {
                         forceServiceShutdown = true;
-                        Exception convertException = new ArgumentException(Message.BadCmdletParameter_Machines);
-                        this.ThrowTerminatingError(convertException, ErrorIdentifier.InvalidParameterDataType, ErrorCategory.InvalidArgument, this);
+                        this.ThrowTerminatingError(new ArgumentException(Message.BadCmdletParameter_Machines), ErrorIdentifier.InvalidParameterDataType, ErrorCategory.InvalidArgument, this);
                         return;
                     }
                 }
@@ -666,8 +665,7 @@ namespace Obrotro.LTSRAssistant.Commands
                             if (xenServerCredential == null)
                             {
                                 forceServiceShutdown = true;
-                                Exception convertException = new ArgumentException(Message.BadCmdletParameter_XenServer);
-                                this.ThrowTerminatingError(convertException, ErrorIdentifier.InvalidParameterDataType, ErrorCategory.InvalidArgument, this);
+                                this.ThrowTerminatingError(new ArgumentException(Message.BadCmdletParameter_XenServer), ErrorIdentifier.InvalidParameterDataType, ErrorCategory.InvalidArgument, this);
                                 return;
                             }
                             else
@@ -679,8 +677,7 @@ namespace Obrotro.LTSRAssistant.Commands
                     else
                     {
                         forceServiceShutdown = true;
-                        Exception convertException = new ArgumentException(Message.BadCmdletParameter_XenServer);
-                        this.ThrowTerminatingError(convertException, ErrorIdentifier.InvalidParameterDataType, ErrorCategory.InvalidArgument, this);
+                        this.ThrowTerminatingError(new ArgumentException(Message.BadCmdletParameter_XenServer), ErrorIdentifier.InvalidParameterDataType, ErrorCategory.InvalidArgument, this);
                         return;
                     }
                 }
@@ -736,11 +733,11 @@ namespace Obrotro.LTSRAssistant.Commands
 
             if (stringArrayList != null)
             {
-                mScanParameters.AddMachines(type, stringArrayList.TransformCollection<string, string>(element => element));
+                mScanParameters.AddMachines(type, stringArrayList.TransformCollection(element => element));
             }
             else if (objectArrayList != null)
             {
-                mScanParameters.AddMachines(type, objectArrayList.TransformCollection<object, string>(element => element.ToString()));
+                mScanParameters.AddMachines(type, objectArrayList.TransformCollection(element => element.ToString()));
             }
             else
             {
@@ -874,14 +871,12 @@ namespace Obrotro.LTSRAssistant.Commands
                         psInstance.Commands.Clear();
                         psInstance.AddCommand("Read-Host").AddParameter("Prompt", prompt);
                         var output = psInstance.Invoke<string>();
-                        string result = null;
                         if (output.Count != 1)
                         {
                             return false;
                         }
 
-                        result = output[0];
-                        output = null;
+                        string result = output[0];
                         if (!string.IsNullOrEmpty(result))
                         {
                             if (yesRegex.IsMatch(result))
